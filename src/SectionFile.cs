@@ -1,0 +1,10 @@
+using System;
+
+namespace QUASAREL.Core
+{
+	public class SectionFile
+	{
+		public Guid FileId { get; set; }
+		public Guid ParentId { get; set; }
+	}
+}
