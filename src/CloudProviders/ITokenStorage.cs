@@ -1,5 +1,3 @@
-using BPMSoft;
-
 namespace QUASAREL.Core.CloudProviders
 {
 	/// <summary>

@@ -1,4 +1,3 @@
-using BPMSoft;
 using System;
 using System.IO;
 using System.Linq;

@@ -3,6 +3,7 @@ namespace QUASAREL.Core.Storage
 	using System;
 	using System.Data;
 	using System.IO;
+	using FileInfo = QUASAREL.Core.FileInfo;
 	using BPMSoft.Core;
 	using BPMSoft.Core.DB;
 	using BPMSoft.Common;

@@ -2,6 +2,7 @@ namespace QUASAREL.Core.Storage
 {
 	using System;
 	using System.IO;
+	using FileInfo = QUASAREL.Core.FileInfo;
 	using BPMSoft.Core;
 	using BPMSoft.Core.DB;
 

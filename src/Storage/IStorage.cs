@@ -1,4 +1,3 @@
-using BPMSoft;
 using System;
 
 namespace QUASAREL.Core.Storage
