@@ -23,7 +23,7 @@ namespace Stubs
 			public string Name;
 			public string Parent;
 			public bool IsFolder;
-			public bool Shared;
+			public int Permissions;
 			public byte[] Content = new byte[0];
 		}
 
@@ -53,6 +53,21 @@ namespace Stubs
 		/// Seconds that a new access token lives.
 		/// </summary>
 		public int TokenLifetime { get; set; } = 3600;
+
+		/// <summary>
+		/// The kept file's folders and name, e.g. "Account/Our company/note.txt", and how many
+		/// permissions it has been given.
+		/// </summary>
+		public (string Path, int Permissions) Describe(string id)
+		{
+			var item = _items[id];
+			string path = item.Name;
+			for (var parent = item; _items.TryGetValue(parent.Parent, out parent);)
+			{
+				path = parent.Name + "/" + path;
+			}
+			return (path, item.Permissions);
+		}
 
 		public WebRequest Create(Uri uri)
 		{
@@ -204,7 +219,7 @@ namespace Stubs
 				}
 				else if (action == "/permissions")
 				{
-					item.Shared = true;
+					item.Permissions++;
 					response.OutputStream.Write(body, 0, body.Length);
 				}
 				else if (action == "/createLink")
@@ -213,7 +228,7 @@ namespace Stubs
 				}
 				else
 				{
-					Json(response, new { id = item.Id, name = item.Name, shared = item.Shared });
+					Json(response, new { id = item.Id, name = item.Name, shared = item.Permissions > 0 });
 				}
 			}
 			else
