@@ -23,7 +23,7 @@ MsgChannelManager.IsRunning = true;
 MsgChannelManager.Instance.Channels["console"] = new ConsoleChannel();
 string ftpRoot = Setting("FTP_ROOT", "ftp-root");
 int ftpPort = int.Parse(Setting("FTP_PORT", "2121"));
-Stubs.FtpServer.Start(ftpRoot, ftpPort);
+FtpServer.Start(ftpRoot, ftpPort);
 var cloudServer = new CloudServer(int.Parse(Setting("CLOUD_PORT", "5080")));
 Console.WriteLine($"FTP server: 127.0.0.1:{ftpPort} over {Path.GetFullPath(ftpRoot)}; cloud services: {cloudServer.BaseUrl}");
 

@@ -99,8 +99,7 @@ namespace QUASAREL.Core.Tests
 					fileId, parentId?.ToString(), size, Bytes);
 				if (storageTypeId != null)
 				{
-					StateRow(storageTypeId.Value, "");
-					Sql("UPDATE PtStorageFileState SET FileId = @p0 WHERE rowid = last_insert_rowid()", fileId);
+					Sql("INSERT INTO PtStorageFileState (FileId, StorageTypeId) VALUES (@p0, @p1)", fileId, storageTypeId);
 				}
 				return fileId;
 			}

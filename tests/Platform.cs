@@ -38,11 +38,12 @@ namespace QUASAREL.Core.Tests
 		private static FileStorage Start()
 		{
 			int ftpPort = FreePort();
+			var ftpServerId = Guid.NewGuid();
 			FtpServer.Start(Path.Combine(Folder, "ftp"), ftpPort);
 			Sql("UPDATE SysSettings SET Value = @p0 WHERE Code = 'ServerFilesFolder'", Path.Combine(Folder, "files"));
 			Sql("INSERT INTO PtFtpServer (Id, URL, \"User\", Password, UploadPath, Port) VALUES (@p0, '127.0.0.1', " +
-				"'anonymous', 'guest@example.com', 'files', @p1)", RoleId, ftpPort);
-			Sql("UPDATE SysSettings SET Value = @p0 WHERE Code = 'PtCurrentFtpServer'", RoleId);
+				"'anonymous', 'guest@example.com', 'files', @p1)", ftpServerId, ftpPort);
+			Sql("UPDATE SysSettings SET Value = @p0 WHERE Code = 'PtCurrentFtpServer'", ftpServerId);
 			Sql("UPDATE PtStorageFileType SET ClientId = 'client-' || rowid, ClientSecret = 'secret'");
 			return new FileStorage(UserConnection);
 		}
