@@ -1,10 +1,10 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using BPMSoft.Common;
 using BPMSoft.Core;
 using BPMSoft.Core.Entities;
 using BPMSoft.Web.Http.Abstractions;
@@ -66,7 +66,7 @@ namespace QUASAREL.Core.Tests
 		{
 			using (var executor = UserConnection.EnsureDBConnection())
 			{
-				return executor.CreateCommand(sql, values.Select(v => v is Guid ? v.ToString() : v).ToList()).ExecuteScalar();
+				return executor.CreateCommand(sql, values).ExecuteScalar();
 			}
 		}
 
@@ -122,11 +122,9 @@ namespace QUASAREL.Core.Tests
 		{
 			var file = PackageFileStorage.Download(FileSchemaUId, fileId);
 			Assert.Equal(expectedName, file.Name);
-			using (var stream = new MemoryStream())
+			using (file.Stream)
 			{
-				file.Stream.CopyTo(stream);
-				file.Stream.Dispose();
-				return stream.ToArray();
+				return file.Stream.ReadAllBytes();
 			}
 		}
 

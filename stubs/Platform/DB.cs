@@ -20,20 +20,20 @@ namespace BPMSoft.Core.DB
 			_connection.Open();
 		}
 
+		/// <summary>
+		/// Guids are bound as lower-case text, as the scripts write them.
+		/// </summary>
 		public SqliteCommand CreateCommand(string sql, IList<object> values = null)
 		{
 			var command = _connection.CreateCommand();
 			command.CommandText = sql;
 			for (int i = 0; i < (values?.Count ?? 0); i++)
 			{
-				command.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+				command.Parameters.AddWithValue("@p" + i, values[i] is Guid ? values[i].ToString() : values[i] ?? DBNull.Value);
 			}
 			return command;
 		}
 
-		/// <summary>
-		/// Guids are kept as lower-case text, as the scripts write them.
-		/// </summary>
 		public static T ConvertValue<T>(object value)
 		{
 			if (value == null || value == DBNull.Value)
@@ -59,7 +59,7 @@ namespace BPMSoft.Core.DB
 
 		public static Column Parameter(object value)
 		{
-			return new Column { Values = new[] { value is Guid ? value.ToString() : value } };
+			return new Column { Values = new[] { value } };
 		}
 
 		public static Column Const(object value)
@@ -69,7 +69,7 @@ namespace BPMSoft.Core.DB
 
 		public static Column Parameters(IEnumerable values)
 		{
-			return new Column { Values = values.Cast<object>().Select(v => Parameter(v).Values[0]).ToArray() };
+			return new Column { Values = values.Cast<object>().ToArray() };
 		}
 	}
 
