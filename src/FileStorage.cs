@@ -214,6 +214,13 @@ namespace QUASAREL.Core
 					result.Message = e.AuthUrl;
 					return result;
 				}
+				catch (Exception)
+				{
+					isUploading = false;
+					var message3 = new TransferFileMessage() {IsFinal = true, IsSuccess = false, CurrentSection = sectionName};
+					NotificationChannel.PostMessage(_userConnection, Constants.NotificationSenderName, message3);
+					throw;
+				}
 			}
 			
 			isUploading = false;

@@ -66,7 +66,7 @@ namespace QUASAREL.Core
 		/// <param name="sectionName">Наименование схемы секции</param>
 		/// <returns>Guid хранилища, Guid.Empty - если хранилище для пользователя не настроено</returns>
 		private Guid GetStorageForUser(string sectionName, Guid userId) {
-			Select select = new Select(_userConnection)
+			Select select = (Select)new Select(_userConnection)
 					.Top(1)
 						.Column("dfs", "ProviderId")
 					.From("PtDefaultFileStorage")
@@ -92,7 +92,7 @@ namespace QUASAREL.Core
 		/// <param name="sectionName">Наименование схемы секции</param>
 		/// <returns>Guid хранилища</returns>
 		private Guid GetDefaultStorage(string sectionName) {
-			Select select = new Select(_userConnection)
+			Select select = (Select)new Select(_userConnection)
 					.Top(1)
 						.Column("ds", "ProviderId")
 					.From("PtDefaultFileStorage")
@@ -119,7 +119,7 @@ namespace QUASAREL.Core
 		public IStorage Select(Guid storageId)
 		{
 			IStorage storage;
-			if (storageId != Guid.Empty && _storages.TryGetValue(storageId, out storage))
+			if (_storages.TryGetValue(storageId, out storage))
 			{
 				return storage;
 			}

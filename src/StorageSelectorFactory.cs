@@ -1,25 +1,25 @@
 namespace QUASAREL.Core
 {
+	using System.Runtime.CompilerServices;
+
 	/// <summary>
 	/// Фабрика для работы с классом создания хранилища
 	/// </summary>
 	public static class StorageSelectorFactory
 	{
 		/// <summary>
-		/// Ссылка на объект storageSelector созданный на основе UserConnection
+		/// Объекты storageSelector, созданные для каждого UserConnection
 		/// </summary>
-		private static StorageSelector _storageSelector;
+		private static readonly ConditionalWeakTable<BPMSoft.Core.UserConnection, StorageSelector> _storageSelectors =
+			new ConditionalWeakTable<BPMSoft.Core.UserConnection, StorageSelector>();
 
 		/// <summary>
 		/// Возвращает ссылку на объект storageSelector, 
-		/// полученный фабрикой на основе UserConnection
+		/// полученный фабрикой для этого UserConnection
 		/// </summary>
 		public static StorageSelector GetInstance(BPMSoft.Core.UserConnection userConnection)
 		{
-			if (_storageSelector == null)
-				_storageSelector = new StorageSelector(userConnection);
-
-			return _storageSelector;
+			return _storageSelectors.GetValue(userConnection, connection => new StorageSelector(connection));
 		}
 	}
 }

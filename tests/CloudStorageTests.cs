@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
+using QUASAREL.Core.CloudProviders;
 using Xunit;
 using static QUASAREL.Core.Constants.StorageFileType;
 using static QUASAREL.Core.Tests.Platform;
@@ -121,6 +123,37 @@ namespace QUASAREL.Core.Tests
 			request.Headers.Add("Authorization", "Bearer " + accessToken);
 			var error = Assert.Throws<WebException>(() => request.GetResponse());
 			Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)error.Response).StatusCode);
+		}
+
+		[Theory, InlineData(true), InlineData(false)]
+		public void A_client_secret_with_form_characters_signs_in_and_refreshes(bool google)
+		{
+			var secret = new ClientSecret { ClientId = "form-client-" + google, Secret = "a+b/c=d&e" };
+			Cloud.Clients[secret.ClientId] = secret.Secret;
+			ICloudProvider provider = google ? new GoogleCloudProvider(secret) : new OneDriveCloudProvider(secret);
+			string callbackUrl = Origin + "/ServiceModel/PtOauthService.svc/Callback";
+
+			provider.Auth(SignInCode(provider.GetAuthUrl(callbackUrl)), callbackUrl);
+			provider.RefreshTokens();
+
+			Assert.NotNull(provider.Tokens.AccessToken);
+		}
+
+		[Fact]
+		public void Google_Drive_puts_a_file_under_the_root_folder_of_its_path_and_an_empty_path_at_the_root()
+		{
+			SignIn(GoogleDrive);
+			var provider = new GoogleCloudProvider(new ClientSecret()) { Tokens = new Tokens { AccessToken = AccessToken(GoogleDrive) } };
+			string Store(string folder, string name) => provider.StoreFile(new FileInfo
+			{
+				Name = name, Folder = folder, Size = Bytes.Length, Stream = new MemoryStream(Bytes)
+			});
+			string top = Guid.NewGuid().ToString("N");
+			Store("Deeper/" + top, "deeper.txt");
+			Store("", top);
+
+			Assert.Equal(top + "/note.txt", Cloud.Describe(Store(top, "note.txt")).Path);
+			Assert.Equal("note.txt", Cloud.Describe(Store("", "note.txt")).Path);
 		}
 
 		[Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using BPMSoft.Common;
 using BPMSoft.Core.DB;
 using BPMSoft.Messaging.Common;
 using Newtonsoft.Json.Linq;
@@ -49,6 +50,30 @@ namespace QUASAREL.Core.Tests
 			Assert.Equal(FileSystem, Selected());
 			SetStorage(FileSystem, Ftp);
 			Assert.Equal(Ftp, Selected());
+		}
+
+		[Fact]
+		public void The_selector_keeps_the_storage_of_the_empty_type_like_any_other()
+		{
+			var selector = new StorageSelector(UserConnection);
+
+			Assert.Same(selector.Select(Guid.Empty), selector.Select(Guid.Empty));
+		}
+
+		[Fact]
+		public void A_second_connection_downloads_through_its_own_database()
+		{
+			var otherConnection = Connect("other.db");
+			var fileId = Guid.NewGuid();
+			using (var executor = otherConnection.EnsureDBConnection())
+			{
+				executor.CreateCommand("INSERT INTO AccountFile (Id, AccountId, Name, Size, Data) VALUES (@p0, @p1, 'other.txt', @p2, @p3)",
+					new object[] { fileId, AccountId, Bytes.Length, Bytes }).ExecuteNonQuery();
+			}
+
+			var file = new FileStorage(otherConnection).Download(FileSchemaUId, fileId);
+
+			Assert.Equal(Bytes, file.Stream.ReadAllBytes());
 		}
 
 		[Fact]

@@ -17,9 +17,8 @@ using Xunit;
 namespace QUASAREL.Core.Tests
 {
 	/// <summary>
-	/// One platform database, FTP server and cloud stand-in for the whole run, since
-	/// StorageSelectorFactory keeps the first connection's selector; the package is joined as the
-	/// platform joins it.
+	/// One platform database, FTP server and cloud stand-in for the whole run; the package is joined
+	/// as the platform joins it.
 	/// </summary>
 	public static class Platform
 	{
@@ -30,8 +29,7 @@ namespace QUASAREL.Core.Tests
 		public static readonly Guid SectionId = Guid.Parse("62731044-fe62-4c19-8838-af6abcbf17dc");
 		public static readonly Guid RoleId = Guid.Parse("5e81c071-72ac-462c-8149-ef2835383045");
 		public static readonly string Folder = Directory.CreateTempSubdirectory("quasarel").FullName;
-		public static readonly UserConnection UserConnection = new UserConnection(Path.Combine(Folder, "platform.db"),
-			Path.Combine(AppContext.BaseDirectory, "Platform.sql"), Path.Combine(AppContext.BaseDirectory, "QUASAREL.Core.sql"));
+		public static readonly UserConnection UserConnection = Connect("platform.db");
 		public static readonly CloudServer Cloud = new CloudServer(FreePort());
 		public static readonly FileStorage PackageFileStorage = Start();
 
@@ -46,6 +44,15 @@ namespace QUASAREL.Core.Tests
 			Sql("UPDATE SysSettings SET Value = @p0 WHERE Code = 'PtCurrentFtpServer'", ftpServerId);
 			Sql("UPDATE PtStorageFileType SET ClientId = 'client-' || rowid, ClientSecret = 'secret'");
 			return new FileStorage(UserConnection);
+		}
+
+		/// <summary>
+		/// A connection to a new platform database in the run's folder.
+		/// </summary>
+		public static UserConnection Connect(string databaseFile)
+		{
+			return new UserConnection(Path.Combine(Folder, databaseFile), Path.Combine(AppContext.BaseDirectory, "Platform.sql"),
+				Path.Combine(AppContext.BaseDirectory, "QUASAREL.Core.sql"));
 		}
 
 		public static int FreePort()
@@ -151,14 +158,7 @@ namespace QUASAREL.Core.Tests
 		/// </summary>
 		public static string FollowSignIn(Guid storageTypeId, string signInUrl)
 		{
-			var request = (HttpWebRequest)WebRequest.Create(signInUrl);
-			request.AllowAutoRedirect = false;
-			string location;
-			using (var response = request.GetResponse())
-			{
-				location = response.Headers["Location"];
-			}
-			string code = Regex.Match(location, "code=(\\w+)").Groups[1].Value;
+			string code = SignInCode(signInUrl);
 			var context = new HttpContext();
 			var service = new PtOauthService { UserConnection = UserConnection, HttpContextAccessor = new ContextAccessor(context) };
 			if (storageTypeId == Constants.StorageFileType.GoogleDrive)
@@ -170,6 +170,19 @@ namespace QUASAREL.Core.Tests
 				service.OneDriveAuthCode(code);
 			}
 			return context.Response.RedirectLocation;
+		}
+
+		/// <summary>
+		/// The code that the provider's redirect after sign-in carries.
+		/// </summary>
+		public static string SignInCode(string signInUrl)
+		{
+			var request = (HttpWebRequest)WebRequest.Create(signInUrl);
+			request.AllowAutoRedirect = false;
+			using (var response = request.GetResponse())
+			{
+				return Regex.Match(response.Headers["Location"], "code=(\\w+)").Groups[1].Value;
+			}
 		}
 
 		private class ContextAccessor : IHttpContextAccessor

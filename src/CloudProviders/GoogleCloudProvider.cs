@@ -86,7 +86,7 @@ namespace QUASAREL.Core.CloudProviders
 		public void RefreshTokens()
 		{
 			var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://www.googleapis.com/oauth2/v4/token");
-			string postParams = "client_id=" + Secret.ClientId + "&client_secret=" + Secret.Secret + "&refresh_token=" + Tokens.RefreshToken + "&grant_type=refresh_token";
+			string postParams = "client_id=" + WebUtility.UrlEncode(Secret.ClientId) + "&client_secret=" + WebUtility.UrlEncode(Secret.Secret) + "&refresh_token=" + WebUtility.UrlEncode(Tokens.RefreshToken) + "&grant_type=refresh_token";
 
 			var byteArray = Encoding.ASCII.GetBytes(postParams);
 			httpWebRequest.Method = "POST";
@@ -120,8 +120,8 @@ namespace QUASAREL.Core.CloudProviders
 		private Tokens GetAuthTokens(string code, string redirectUri)
 		{
 			var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://www.googleapis.com/oauth2/v4/token");
-			// The code and redirect URI go in unescaped, so they must already be URL-safe.
-			string postParams = "code=" + code + "&client_id=" + Secret.ClientId + "&client_secret=" + Secret.Secret + "&redirect_uri=" + redirectUri + "&grant_type=authorization_code";
+			// Each value is form-encoded, so a secret or URI with +, /, & or = reaches the service as it is.
+			string postParams = "code=" + WebUtility.UrlEncode(code) + "&client_id=" + WebUtility.UrlEncode(Secret.ClientId) + "&client_secret=" + WebUtility.UrlEncode(Secret.Secret) + "&redirect_uri=" + WebUtility.UrlEncode(redirectUri) + "&grant_type=authorization_code";
 
 			var byteArray = Encoding.ASCII.GetBytes(postParams);
 			httpWebRequest.Method = "POST";
@@ -206,12 +206,8 @@ namespace QUASAREL.Core.CloudProviders
 			
 			Stream memoryStream = new MemoryStream();
 
-			int size;
 			using (var response = httpWebRequest.GetResponse())
 			{
-				// ContentLength is -1 when the server sends no length, and the cast to int
-				// overflows for files over 2 GB.
-				size = (int) response.ContentLength;
 				using (var responseStream = response.GetResponseStream())
 				{
 					if (responseStream != null)
@@ -222,9 +218,10 @@ namespace QUASAREL.Core.CloudProviders
 				}
 			}
 
+			// The size is that of the buffered body, so a reply with no content length still gives it.
 			return new FileInfo
 			{
-				Size = size, Stream = memoryStream, Name = fileName
+				Size = (int) memoryStream.Length, Stream = memoryStream, Name = fileName
 			};
 		}
 
@@ -249,8 +246,9 @@ namespace QUASAREL.Core.CloudProviders
 			httpWebRequest.ContentType = "application/json; charset=UTF-8";
 
 			// ToJsonString quotes and escapes the values, so names with quotes or backslashes stay
-			// valid JSON.
-			var data = "{\"name\":" + ToJsonString(file.Name) + ", \"parents\": [" + ToJsonString(parent) + "]}";
+			// valid JSON; with no parent the parents array is empty, so the file goes to the root.
+			var parentField = string.IsNullOrEmpty(parent) ? "" : ToJsonString(parent);
+			var data = "{\"name\":" + ToJsonString(file.Name) + ", \"parents\": [" + parentField + "]}";
 			var byteArray = Encoding.UTF8.GetBytes(data);
 
 			httpWebRequest.ContentLength = byteArray.Length;
@@ -269,8 +267,9 @@ namespace QUASAREL.Core.CloudProviders
 
 		private GoogleDriveFolderContentResponse GetChildren(string folder, string pageToken)
 		{
-			// An empty folder id lists every non-trashed file the user can see, not just the root.
-			var filter = folder == "" ? "q=trashed=false" : $"q='{folder}' in parents and trashed=false" ;
+			// An empty folder id stands for the drive's root; only folders are listed, as only
+			// folders are looked up.
+			var filter = $"q='{(folder == "" ? "root" : folder)}' in parents and mimeType='application/vnd.google-apps.folder' and trashed=false";
 			// The first page is asked for with an empty token; a null token means there are no
 			// more pages.
 			var pageTokenPart = pageToken == "" ? "" : "&pageToken=" + pageToken;
@@ -376,9 +375,9 @@ namespace QUASAREL.Core.CloudProviders
 		/// </summary>
 		private string CreateFolders(string path)
 		{
-			var folders = path.Split('/');
+			var folders = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 			var parent = "";
-			// Empty segments from "" or "//" still go to CreateFolder with an empty name.
+			// Empty segments from "" or "//" are skipped, so an empty path gives the root ("").
 			foreach (var folder in folders)
 			{
 				parent = CreateFolder(folder, parent);

@@ -43,7 +43,7 @@ namespace QUASAREL.Core.CloudProviders
 			request.Method = "POST";
 			request.ContentType = "application/x-www-form-urlencoded";
 
-			WriteToRequest(Encoding.ASCII.GetBytes("client_id=" + Secret.ClientId + "&redirect_uri=" + _lastAuthRedirectUri + "&client_secret=" + Secret.Secret + "&refresh_token=" + Tokens.RefreshToken + "&grant_type=refresh_token"), request);
+			WriteToRequest(Encoding.ASCII.GetBytes("client_id=" + WebUtility.UrlEncode(Secret.ClientId) + "&redirect_uri=" + WebUtility.UrlEncode(_lastAuthRedirectUri) + "&client_secret=" + WebUtility.UrlEncode(Secret.Secret) + "&refresh_token=" + WebUtility.UrlEncode(Tokens.RefreshToken) + "&grant_type=refresh_token"), request);
 
 			using (var response = request.GetResponse())
 			{
@@ -142,10 +142,8 @@ namespace QUASAREL.Core.CloudProviders
 			
 			Stream memoryStream = new MemoryStream();
 
-			int size;
 			using (var response = httpWebRequest.GetResponse())
 			{
-				size = (int) response.ContentLength;
 				using(var stream = response.GetResponseStream())
 				{
 					if (stream != null)
@@ -158,7 +156,7 @@ namespace QUASAREL.Core.CloudProviders
 
 			return new FileInfo
 			{
-				Size = size, Stream = memoryStream, Name = fileName
+				Size = (int) memoryStream.Length, Stream = memoryStream, Name = fileName
 			};
 		}
 
@@ -173,6 +171,7 @@ namespace QUASAREL.Core.CloudProviders
 			// Each path segment is escaped on its own, so the slashes stay as separators.
 			var createUploadSessionReq = (HttpWebRequest)WebRequest.Create("https://graph.microsoft.com/v1.0/me/drive/root:/" + EscapePath(file.Folder) + "/" + EscapePath(file.Name) + ":/createUploadSession");
 			createUploadSessionReq.Method = "PUT";
+			createUploadSessionReq.ContentType = "application/json";
 			createUploadSessionReq.Headers.Add("Authorization", "Bearer " + Tokens.AccessToken);
 
 			OneDriveCreateSessionResponse sessionResponse = null;
@@ -321,7 +320,7 @@ namespace QUASAREL.Core.CloudProviders
 			request.Method = "POST";
 			request.ContentType = "application/x-www-form-urlencoded";
 
-			WriteToRequest(Encoding.ASCII.GetBytes("client_id=" + Secret.ClientId + "&redirect_uri=" + redirectUri + "&client_secret=" + Secret.Secret + "&code=" + code + "&grant_type=authorization_code"), request);
+			WriteToRequest(Encoding.ASCII.GetBytes("client_id=" + WebUtility.UrlEncode(Secret.ClientId) + "&redirect_uri=" + WebUtility.UrlEncode(redirectUri) + "&client_secret=" + WebUtility.UrlEncode(Secret.Secret) + "&code=" + WebUtility.UrlEncode(code) + "&grant_type=authorization_code"), request);
 
 			using (var response = request.GetResponse())
 			{

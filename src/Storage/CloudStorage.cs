@@ -69,6 +69,7 @@ namespace QUASAREL.Core.Storage
 					try
 					{
 						_cloudProvider.RefreshTokens();
+						StoreTokens();
 					}
 					catch (Exception)
 					{

@@ -30,7 +30,7 @@ namespace QUASAREL.Core.Storage
 		public FileInfo Load(string entitySchemaName, string remoteFileId)
 		{
 			FileInfo file = new FileInfo();
-			Select select = new Select(_userConnection)
+			Select select = (Select)new Select(_userConnection)
 				.Column("Name")
 				.Column("Size")
 				.Column("Data")
@@ -38,7 +38,9 @@ namespace QUASAREL.Core.Storage
 				.Where("Id").IsEqual(Column.Parameter(Guid.Parse(remoteFileId)));
 			using (var dbExecutor = _userConnection.EnsureDBConnection()) {
 				using (var reader = select.ExecuteReader(dbExecutor, CommandBehavior.SequentialAccess)) {
-					reader.Read();
+					if (!reader.Read()) {
+						return null;
+					}
 					file.Name = reader["Name"].ToString();
 					file.Size = Convert.ToInt32(reader["Size"]);
 					var memoryStream = new MemoryStream();

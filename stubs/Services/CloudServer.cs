@@ -50,6 +50,12 @@ namespace Stubs
 		public string BaseUrl { get; }
 
 		/// <summary>
+		/// Secrets of the registered clients by client id; a registered client's token requests must
+		/// carry its secret.
+		/// </summary>
+		public Dictionary<string, string> Clients { get; } = new Dictionary<string, string>();
+
+		/// <summary>
 		/// Seconds that a new access token lives.
 		/// </summary>
 		public int TokenLifetime { get; set; } = 3600;
@@ -121,7 +127,8 @@ namespace Stubs
 			{
 				var form = HttpUtility.ParseQueryString(Encoding.UTF8.GetString(body.ToArray()));
 				bool isCode = form["grant_type"] == "authorization_code";
-				if (isCode ? !_codes.Remove(form["code"]) : !_refreshTokens.Contains(form["refresh_token"] ?? ""))
+				if ((isCode ? !_codes.Remove(form["code"]) : !_refreshTokens.Contains(form["refresh_token"] ?? ""))
+					|| Clients.TryGetValue(form["client_id"] ?? "", out string secret) && secret != form["client_secret"])
 				{
 					response.StatusCode = 400;
 					return;
@@ -148,6 +155,10 @@ namespace Stubs
 			{
 				response.StatusCode = 401;
 			}
+			else if (path.EndsWith(":/createUploadSession") && !(request.ContentType ?? "").StartsWith("application/json"))
+			{
+				response.StatusCode = 415;
+			}
 			else
 			{
 				HandleDrive(request.HttpMethod, path, query["q"] ?? "", query["alt"], body.ToArray(), response);
@@ -168,7 +179,12 @@ namespace Stubs
 					Parent = parents.GetArrayLength() == 0 ? "" : parents[0].GetString(),
 					IsFolder = path == "/drive/v3/files"
 				};
-				if (item.IsFolder)
+				// A parent that is given must be a folder that is kept here.
+				if (parents.GetArrayLength() > 0 && !_items[item.Parent].IsFolder)
+				{
+					response.StatusCode = 400;
+				}
+				else if (item.IsFolder)
 				{
 					_items[item.Id] = item;
 					Json(response, new { id = item.Id, name = item.Name });
@@ -180,8 +196,11 @@ namespace Stubs
 			}
 			else if (path == "/drive/v3/files")
 			{
+				// 'root' in parents stands for the root, whose items have no parent here.
 				match = Regex.Match(filter, "'(\\w*)' in parents");
-				var children = _items.Values.Where(item => !match.Success || item.Parent == match.Groups[1].Value);
+				string parent = match.Groups[1].Value == "root" ? "" : match.Groups[1].Value;
+				bool foldersOnly = filter.Contains("mimeType='application/vnd.google-apps.folder'");
+				var children = _items.Values.Where(item => (!match.Success || item.Parent == parent) && (item.IsFolder || !foldersOnly));
 				Json(response, new { files = children.Select(item => new { id = item.Id, name = item.Name }) });
 			}
 			else if ((match = Regex.Match(path, "^/v1.0/me/drive/root:/(.+)/([^/]+):/(content|createUploadSession)$")).Success)
