@@ -17,11 +17,11 @@ namespace QUASAREL.Core
 		public void Store(string clientId, Tokens tokens)
 		{
 			new Delete(_userConnection)
-				.From("PtCloudProviderToken")
+				.From(Constants.TokenStorageTableName)
 				.Where("ClientId").IsEqual(Column.Parameter(clientId))
 				.Execute();
 			new Insert(_userConnection)
-				.Into("PtCloudProviderToken")
+				.Into(Constants.TokenStorageTableName)
 				.Set("AccessToken", Column.Parameter(tokens.AccessToken))
 				.Set("RefreshToken", Column.Parameter(tokens.RefreshToken ?? ""))
 				.Set("ExpiresOn", Column.Parameter(tokens.ExpiredOn))
@@ -33,7 +33,7 @@ namespace QUASAREL.Core
 		{
 			Select select = (Select)new Select(_userConnection)
 				.Top(1)
-				.From("PtCloudProviderToken")
+				.From(Constants.TokenStorageTableName)
 				.Column("AccessToken")
 				.Column("RefreshToken")
 				.Column("ExpiresOn")
@@ -62,7 +62,7 @@ namespace QUASAREL.Core
 		public void Remove(string clientId)
 		{
 			new Delete(_userConnection)
-				.From("PtCloudProviderToken")
+				.From(Constants.TokenStorageTableName)
 				.Where("ClientId").IsEqual(Column.Parameter(clientId))
 				.Execute();
 		}

@@ -175,7 +175,7 @@ namespace QUASAREL.Core
 		/// </summary>
 		/// <returns></returns>
 		private Guid GetFtpServerId() {
-			return SysSettings.GetValue<Guid>(_userConnection, "PtCurrentFtpServer", Guid.Empty);
+			return SysSettings.GetValue<Guid>(_userConnection, Constants.CurrentFtpServerSettingCode, Guid.Empty);
 		}
 		
 		/// <summary>
@@ -184,7 +184,7 @@ namespace QUASAREL.Core
 		/// <returns></returns>
 		private string GetServerFilesFolder()
 		{
-			return SysSettings.GetValue<string>(_userConnection, "ServerFilesFolder", "");
+			return SysSettings.GetValue<string>(_userConnection, Constants.ServerFilesFolderSettingName, "");
 		}
 		
 		#endregion

@@ -30,7 +30,7 @@ namespace QUASAREL.Core
 		public StorageSettings Load(Guid storageTypeId)
 		{
 			Select select = new Select(_userConnection)
-				.From("PtStorageFileType")
+				.From(Constants.StorageTypeTableName)
 				.Column("Name").Column("ClientId").Column("ClientSecret")
 				.Where("Id").IsEqual(Column.Parameter(storageTypeId));
 			
