@@ -194,18 +194,18 @@ namespace QUASAREL.Core
 						});
 						RemoveStoringState(fileId);
 						InsertStoringState(fileId, storeResult, targetStorage.StorageTypeId);
-						var message1 = new TransferFileMessage() {
+						var progressMessage = new TransferFileMessage() {
 							Count = files.Length,
 							Current = i + 1,
 							IsFinal = false,
 							IsSuccess = true,
 							CurrentSection  = sectionName
 						};
-						NotificationChannel.PostMessage(_userConnection, Constants.NotificationSenderName, message1);
+						NotificationChannel.PostMessage(_userConnection, Constants.NotificationSenderName, progressMessage);
 					}
 					ClearData(sectionName + "File", files.Select(f => f.FileId).ToArray());
-					var message2 = new TransferFileMessage() {IsFinal = true, IsSuccess = true, CurrentSection = sectionName};
-					NotificationChannel.PostMessage(_userConnection, Constants.NotificationSenderName, message2);
+					var finalMessage = new TransferFileMessage() {IsFinal = true, IsSuccess = true, CurrentSection = sectionName};
+					NotificationChannel.PostMessage(_userConnection, Constants.NotificationSenderName, finalMessage);
 				}
 				catch (AuthException e)
 				{
@@ -217,8 +217,8 @@ namespace QUASAREL.Core
 				catch (Exception)
 				{
 					isUploading = false;
-					var message3 = new TransferFileMessage() {IsFinal = true, IsSuccess = false, CurrentSection = sectionName};
-					NotificationChannel.PostMessage(_userConnection, Constants.NotificationSenderName, message3);
+					var failureMessage = new TransferFileMessage() {IsFinal = true, IsSuccess = false, CurrentSection = sectionName};
+					NotificationChannel.PostMessage(_userConnection, Constants.NotificationSenderName, failureMessage);
 					throw;
 				}
 			}

@@ -22,20 +22,20 @@ namespace QUASAREL.Core
 		{
 		}
 
-		public FileUploadInfo(HttpRequest httpContext)
+		public FileUploadInfo(HttpRequest request)
 		{
-			if (httpContext.Files.Count > 0) {
-				HttpPostedFile uploadFile = httpContext.Files["files"];
+			if (request.Files.Count > 0) {
+				HttpPostedFile uploadFile = request.Files["files"];
 				Content = uploadFile.InputStream;
 			}
-			ParentEntityId = new Guid(httpContext.Form["parentColumnValue"]);
-			SectionName = httpContext.Form["parentColumnName"];
-			TotalFileLength = decimal.Parse(httpContext.Form["totalFileLength"]);
-			Id = new Guid(httpContext.Form["fileId"]);
-			Name = httpContext.Form["fileName"];
-			DataColumnName = httpContext.Form["columnName"];
-			EntitySchemaName = httpContext.Form["entitySchemaName"];
-			Origin = httpContext.Headers["Origin"];
+			ParentEntityId = new Guid(request.Form["parentColumnValue"]);
+			SectionName = request.Form["parentColumnName"];
+			TotalFileLength = decimal.Parse(request.Form["totalFileLength"]);
+			Id = new Guid(request.Form["fileId"]);
+			Name = request.Form["fileName"];
+			DataColumnName = request.Form["columnName"];
+			EntitySchemaName = request.Form["entitySchemaName"];
+			Origin = request.Headers["Origin"];
 		}
 	}
 }

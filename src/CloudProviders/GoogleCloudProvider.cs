@@ -345,8 +345,8 @@ namespace QUASAREL.Core.CloudProviders
 					{
 						if (stream != null)
 						{
-							var data2 = (FolderResponse) _folderSerializer.ReadObject(stream);
-							id = data2.Id;
+							var folderResponse = (FolderResponse) _folderSerializer.ReadObject(stream);
+							id = folderResponse.Id;
 						}
 					}
 				}

@@ -118,19 +118,19 @@ namespace QUASAREL.Core.CloudProviders
 			var httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
 			httpWebRequest.Method = "GET";
 			httpWebRequest.Headers.Add("Authorization", "Bearer " + Tokens.AccessToken);
-			FileInfoResponse googleResponse = null;
+			FileInfoResponse fileInfoResponse = null;
 			using (var response = httpWebRequest.GetResponse())
 			{
 				using (var stream = response.GetResponseStream())
 				{
 					if (stream != null)
 					{
-						googleResponse = (FileInfoResponse)_fileInfoSerializer.ReadObject(stream);
+						fileInfoResponse = (FileInfoResponse)_fileInfoSerializer.ReadObject(stream);
 					}
 				}
 			}
 
-			return googleResponse;
+			return fileInfoResponse;
 		}
 
 		private FileInfo DownloadFile(string fileId, string fileName)

@@ -15,6 +15,6 @@ namespace QUASAREL.Core.CloudProviders
 		public string Name { get; set; }
 
 		[DataMember(Name = "mimeType")]
-		public string MimeTipe { get; set; }
+		public string MimeType { get; set; }
 	}
 }

@@ -18,12 +18,12 @@ namespace QUASAREL.Core.Storage
 		private string _redirectUrl;
 
 		public CloudStorage(Guid storageTypeId, ICloudProvider cloudProvider, string callbackServiceMethod, 
-			ITokenStorage storage, StoragePathConstructor storagePathConstructor, StorageStructureLoader structureLoader)
+			ITokenStorage tokenStorage, StoragePathConstructor storagePathConstructor, StorageStructureLoader structureLoader)
 		{
 			StorageTypeId = storageTypeId;
 			_cloudProvider = cloudProvider;
 			_callbackServiceMethod = callbackServiceMethod;
-			_tokenStorage = storage;
+			_tokenStorage = tokenStorage;
 			_storagePathConstructor = storagePathConstructor;
 			_structureLoader = structureLoader;
 			LoadTokens();

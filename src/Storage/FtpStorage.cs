@@ -55,17 +55,17 @@ namespace QUASAREL.Core.Storage
 		public FileInfo Load(string fileSchemaName, string remoteFileId)
 		{
 			if (_port == 0) _port = 21;
-			string filename = "/" + remoteFileId;
+			string directory = "/" + remoteFileId;
 			Stream stream = new MemoryStream();
 			using (FtpClient client = new FtpClient(_host, _credential, _port))
 			{
 				client.Config.EncryptionMode = FtpEncryptionMode.Auto;
 				client.Encoding = Encoding.UTF8;
 				client.Connect();
-				client.SetWorkingDirectory(filename);
+				client.SetWorkingDirectory(directory);
 
 				FtpListItem[] items = client
-					.GetListing(filename, FtpListOption.AllFiles);
+					.GetListing(directory, FtpListOption.AllFiles);
 				if (items.Length == 0)
 				{
 					throw new FileNotFoundException();
@@ -97,14 +97,14 @@ namespace QUASAREL.Core.Storage
 			if (_port == 0) _port = 21;
 			string filename = remoteFileId;
 			string directory = Path.GetDirectoryName(filename);
-			string nameFile = Path.GetFileName(filename);
+			string folderName = Path.GetFileName(filename);
 
 			using (FtpClient client = new FtpClient(_host, _credential, _port))
 			{
 				client.Config.EncryptionMode = FtpEncryptionMode.Auto;
 				client.Connect();
 				client.SetWorkingDirectory(directory);
-				client.DeleteDirectory(nameFile);
+				client.DeleteDirectory(folderName);
 			}
 		}
 	}
