@@ -279,10 +279,10 @@ namespace QUASAREL.Core
 		}
 		private void ClearData(string fileSchema, Guid[] fileIds)
 		{
-			var clearData = new Update(_userConnection, fileSchema)
+			new Update(_userConnection, fileSchema)
 				.Set("Data", Column.Const(null))
-				.Where("Id").In(Column.Parameters(fileIds));
-			clearData.Execute();
+				.Where("Id").In(Column.Parameters(fileIds))
+				.Execute();
 		}
 
 		private Entity CreateFileInSection(FileUploadInfo fileUploadInfo)

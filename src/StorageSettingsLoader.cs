@@ -41,7 +41,7 @@ namespace QUASAREL.Core
 					int clientSecretIndex = reader.GetOrdinal("ClientSecret");
 					
 					if (reader.Read()) {
-						var storageSettings = new StorageSettings {
+						return new StorageSettings {
 							Id = storageTypeId, 
 							Name = reader.GetString(nameIndex),
 							ClientSecret = new ClientSecret {
@@ -49,7 +49,6 @@ namespace QUASAREL.Core
 								Secret = reader.GetString(clientSecretIndex)
 							}
 						};
-						return storageSettings;
 					}
 				}
 			}

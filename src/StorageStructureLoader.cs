@@ -26,11 +26,10 @@ namespace QUASAREL.Core
 			using (var dbExecutor = _userConnection.EnsureDBConnection()) {
 				using (var reader = select.ExecuteReader(dbExecutor)) {
 					if (reader.Read()) {
-						var storageSettings = new StorageStructure() {
+						return new StorageStructure() {
 							Level2Column = reader.GetString(0),
 							Level3Column = reader.GetString(1),
 						};
-						return storageSettings;
 					}
 				}
 			}

@@ -259,10 +259,8 @@ namespace QUASAREL.Core.CloudProviders
 				stream.Close();
 			}
 
-			string sessionUrl;
 			using (var response = httpWebRequest.GetResponse())
-				sessionUrl = response.Headers["Location"];
-			return sessionUrl;
+				return response.Headers["Location"];
 		}
 
 		private GoogleDriveFolderContentResponse GetChildren(string folder, string pageToken)
@@ -283,8 +281,7 @@ namespace QUASAREL.Core.CloudProviders
 				{
 					if (stream != null)
 					{
-						var data = (GoogleDriveFolderContentResponse)_folderContentSerializer.ReadObject(stream);
-						return data;
+						return (GoogleDriveFolderContentResponse)_folderContentSerializer.ReadObject(stream);
 					}
 					return new GoogleDriveFolderContentResponse();
 				}

@@ -63,8 +63,7 @@ namespace QUASAREL.Core.Storage
 		{
 			if (_cloudProvider.Tokens != null)
 			{
-				DateTime currentDateTime = DateTime.UtcNow;
-				if (_cloudProvider.Tokens.ExpiredOn < currentDateTime)
+				if (_cloudProvider.Tokens.ExpiredOn < DateTime.UtcNow)
 				{
 					try
 					{
@@ -109,7 +108,7 @@ namespace QUASAREL.Core.Storage
 			RefreshTokens();
 			var structure = _structureLoader.Load(fileInfo.SectionName);
 			var folder = _storagePathConstructor.GetStoragePath(structure, fileInfo.SectionName, fileInfo.ParentEntityId);
-			var cloudFileId = _cloudProvider.StoreFile(new FileInfo
+			return _cloudProvider.StoreFile(new FileInfo
 			{
 				Name = fileInfo.Name,
 				Origin = fileInfo.Origin,
@@ -117,7 +116,6 @@ namespace QUASAREL.Core.Storage
 				Stream = fileInfo.Content,
 				Folder = folder
 			});
-			return cloudFileId;
 		}
 
 		public FileInfo Load(string sectionName, string remoteFileId)
@@ -128,8 +126,7 @@ namespace QUASAREL.Core.Storage
 			}
 			
 			RefreshTokens();
-			var file = _cloudProvider.DownloadFile(remoteFileId);
-			return file;
+			return _cloudProvider.DownloadFile(remoteFileId);
 		}
 
 		public Guid StorageTypeId { get; }

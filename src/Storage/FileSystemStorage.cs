@@ -35,13 +35,12 @@ namespace QUASAREL.Core.Storage
 			string fileName = fileNames[0];
 			var fileInformation = new System.IO.FileInfo(fileName);
 			FileStream stream = File.OpenRead(fileName);
-			var file = new FileInfo
+			return new FileInfo
 			{
 				Name = fileInformation.Name,
 				Size = (int)fileInformation.Length,
 				Stream = stream
 			};
-			return file;
 		}
 
 		public string Store(FileUploadInfo fileInfo)

@@ -80,13 +80,12 @@ namespace QUASAREL.Core.Storage
 						stream.Seek(0, SeekOrigin.Begin);
 					}
 				}
-				var file = new FileInfo
+				return new FileInfo
 				{
 					Name = fileInformation.Name,
 					Size = (int)fileInformation.Size,
 					Stream = stream
 				};
-				return file;
 			}
 		}
 
@@ -95,9 +94,8 @@ namespace QUASAREL.Core.Storage
 		public void Delete(string fileSchemaName, string remoteFileId)
 		{
 			if (_port == 0) _port = 21;
-			string filename = remoteFileId;
-			string directory = Path.GetDirectoryName(filename);
-			string folderName = Path.GetFileName(filename);
+			string directory = Path.GetDirectoryName(remoteFileId);
+			string folderName = Path.GetFileName(remoteFileId);
 
 			using (FtpClient client = new FtpClient(_host, _credential, _port))
 			{
